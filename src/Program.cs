@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -13,10 +14,10 @@ namespace FenneVan
 {
     static class Program
     {
-        private const string LAUNCHER_EXE_URL = "https://launcher.example/updates/Launcher.exe";
-        private const string LAUNCHER_JAR_URL = "https://launcher.example/updates/Launcher.jar";
-        // Adoptium API for Windows x64 Temurin Java 21 JRE
-        private const string ADOPTIUM_JRE21_URL = "https://api.adoptium.net/v3/binary/latest/21/ga/windows/x64/jre/hotspot/normal/eclipse";
+        // The three addresses are read from FenneVan.exe.config (src/App.config).
+        private static readonly string LAUNCHER_EXE_URL = ConfigurationManager.AppSettings["LAUNCHER_EXE_URL"];
+        private static readonly string LAUNCHER_JAR_URL = ConfigurationManager.AppSettings["LAUNCHER_JAR_URL"];
+        private static readonly string ADOPTIUM_JRE21_URL = ConfigurationManager.AppSettings["ADOPTIUM_JRE21_URL"];
         private const string APP_FOLDER_NAME = ".fennevan";
 
         [STAThread]
