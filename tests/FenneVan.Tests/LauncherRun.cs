@@ -35,8 +35,9 @@ namespace FenneVan.Tests
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            string url = "http://127.0.0.1:" + port;
             File.WriteAllText(InstalledExe + ".config", $@"<?xml version=""1.0"" encoding=""utf-8""?>
 <configuration>
   <appSettings>
@@ -46,7 +47,7 @@ namespace FenneVan.Tests
   </appSettings>
 </configuration>");
 
-            server = Start("python3", $"-u -m http.server {url.Substring(url.LastIndexOf(':') + 1)} --bind 127.0.0.1 --directory \"{Served}\"");
+            server = Start("python3", $"-u -m http.server {port} --bind 127.0.0.1 --directory \"{Served}\"");
             server.OutputDataReceived += (s, e) => { lock (serverLog) serverLog.AppendLine(e.Data); };
             server.ErrorDataReceived += (s, e) => { lock (serverLog) serverLog.AppendLine(e.Data); };
             server.BeginOutputReadLine();
@@ -59,9 +60,7 @@ namespace FenneVan.Tests
         /// <summary>Serves a zip laid out as the Java download: one top folder holding bin/javaw.exe.</summary>
         public void ServeJava21()
         {
-            string top = Path.Combine(Root, "jdk", "jdk-21.0.5+11-jre");
-            Directory.CreateDirectory(Path.Combine(top, "bin"));
-            File.Copy(Path.Combine(Built, "javaw.exe"), Path.Combine(top, "bin", "javaw.exe"));
+            string top = PutJava21(Path.Combine(Root, "jdk", "jdk-21.0.5+11-jre"));
             ZipFile.CreateFromDirectory(top, Path.Combine(Served, "jre21.zip"), CompressionLevel.Fastest, true);
         }
 
@@ -74,10 +73,9 @@ namespace FenneVan.Tests
             return bytes;
         }
 
-        /// <summary>Makes a JAVA_HOME whose bin/javaw.exe is the Java 21 stand-in.</summary>
-        public string MakeJavaHome21()
+        /// <summary>Puts the Java 21 stand-in at home/bin/javaw.exe and returns home.</summary>
+        public static string PutJava21(string home)
         {
-            string home = Path.Combine(Root, "java21");
             Directory.CreateDirectory(Path.Combine(home, "bin"));
             File.Copy(Path.Combine(Built, "javaw.exe"), Path.Combine(home, "bin", "javaw.exe"));
             return home;

@@ -34,8 +34,7 @@ namespace FenneVan.Tests
         {
             using (var run = new LauncherRun())
             {
-                Directory.CreateDirectory(Path.Combine(run.AppFolder, "jre", "bin"));
-                File.Copy(Path.Combine(LauncherRun.Built, "javaw.exe"), Path.Combine(run.AppFolder, "jre", "bin", "javaw.exe"));
+                LauncherRun.PutJava21(Path.Combine(run.AppFolder, "jre"));
                 string jarPath = Path.Combine(run.AppFolder, "Launcher.jar");
                 File.WriteAllBytes(jarPath, new byte[4096]);
                 run.ServeJar(4096);
@@ -56,7 +55,7 @@ namespace FenneVan.Tests
         {
             using (var run = new LauncherRun())
             {
-                run.JavaHome = run.MakeJavaHome21();
+                run.JavaHome = LauncherRun.PutJava21(Path.Combine(run.Root, "java21"));
                 run.ServeJar(4096);
 
                 run.LaunchAndWait();
@@ -71,7 +70,7 @@ namespace FenneVan.Tests
         {
             using (var run = new LauncherRun())
             {
-                run.JavaHome = run.MakeJavaHome21();
+                run.JavaHome = LauncherRun.PutJava21(Path.Combine(run.Root, "java21"));
                 run.ServeJar(4096);
                 byte[] built = File.ReadAllBytes(run.InstalledExe);
                 string servedExe = Path.Combine(run.Served, "Launcher.exe");
