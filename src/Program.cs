@@ -308,7 +308,7 @@ namespace FenneVan
             }
 
             string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            string[] searchRoot = new string[]
+            string[] searchRoots = new string[]
             {
                 Path.Combine(programFiles, "Eclipse Adoptium"),
                 Path.Combine(programFiles, "Java"),
@@ -317,7 +317,7 @@ namespace FenneVan
                 Path.Combine(programFiles, "Microsoft")
             };
 
-            foreach (string root in searchRoot)
+            foreach (string root in searchRoots)
             {
                 if (Directory.Exists(root))
                 {
